@@ -6,9 +6,7 @@ using System.Text;
 
 using VVVV.PluginInterfaces.V1;
 using VVVV.PluginInterfaces.V2;
-using VVVV.Utils.IO;
 using VVVV.Utils.Streams;
-using VVVV.Utils.VMath;
 
 using VVVV.PluginInterfaces.V2.EX9;
 using SlimDX.Direct3D9;
@@ -403,7 +401,7 @@ namespace VVVV.Nodes
                         break;
                     }
                     //Texture
-                    if (info.Width != textureWidth || ( info.Height != textureHeight &&  i == FBlock[0] % length ) )
+                    if (info.Width != textureWidth || ( info.Height != textureHeight ||  i == FBlock[0] % length ) )
                     {
                         // FBlock modulo length chooses which iteration is copied to the raw
                         // outputs. For example, Block 5 with length 3 selects iteration 2.
@@ -492,7 +490,7 @@ namespace VVVV.Nodes
                     #endregion Blend
                     // After this, the offset points just past the bitmap, where the next warp map
                     // is expected.
-                    vwf2Offset += pos_blend;
+                    vwf2Offset += (int)blendSize;
                 }
 
                 FSuccess[0] = complete;
