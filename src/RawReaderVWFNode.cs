@@ -143,13 +143,13 @@ namespace VVVV.Nodes
                 MagicNumber = Encoding.UTF8.GetString(dataInt);
                 //NumBlock
                 stream.Read(dataInt, 0, 4);
-                NumBlocks = BitConverter.ToInt16(dataInt, 0);
+                NumBlocks = BitConverter.ToInt32(dataInt, 0);
                 //OFFS
                 stream.Read(dataInt, 0, 4);
-                Offs = BitConverter.ToInt16(dataInt, 0);
+                Offs = BitConverter.ToInt32(dataInt, 0);
                 //Reserved
                 stream.Read(dataInt, 0, 4);
-                Reserved = BitConverter.ToInt16(dataInt, 0);
+                Reserved = BitConverter.ToInt32(dataInt, 0);
 	        }
 
 	        public override string ToString()
@@ -338,8 +338,9 @@ namespace VVVV.Nodes
                 // evaluations or by other nodes.
                 FStreamIn[0].Position = 0;
                 List<Block> blocks = new List<Block>();
+                List<long> vwf2Indices = new List<long>(); //one vwf2 header per warp map, in file order
                 //#vwf(1..n) per file
-                for (long i = 0, l = FStreamIn[0].Length / sizeof(int) - sizeof(int); i < l; i += sizeof(int)) //(file length/sizeof(int)-4int)
+                for (long i = 0, l = FStreamIn[0].Length - sizeof(int) * sizeof(int); i < l; i += sizeof(int)) //(file length-4int)
                 {
                     FStreamIn[0].Read(data, 0, 4);
                     string val = Encoding.UTF8.GetString(data);
@@ -349,7 +350,7 @@ namespace VVVV.Nodes
                     if (val.Length >= 4 && string.Equals(val.Substring(0, 3), "vwf"))
                     {
                         if (string.Equals(val, "vwf1")) blocks.Add(new Vwf1(i));
-                        if (string.Equals(val, "vwf2")) blocks.Add(new Vwf2(i));
+                        if (string.Equals(val, "vwf2")) { blocks.Add(new Vwf2(i)); vwf2Indices.Add(i); }
                     }
                 }
                 for (int i = 0; i < blocks.Count; i++)
@@ -382,8 +383,13 @@ namespace VVVV.Nodes
                     // to decide whether to rebuild it.
                     Info info = (Info)FWarpTextureOut[0].Metadata;
 
-                    //Get Texture Size
-                    FStreamIn[0].Position = 36; //Width
+                    //Get Texture Size from this block's vwf2 header
+                    if (i >= vwf2Indices.Count)
+                    {
+                        complete = false;
+                        break;
+                    }
+                    FStreamIn[0].Position = vwf2Indices[i] + 20; //Width
                     FStreamIn[0].Read(data, 0, 4);
                     int textureWidth = BitConverter.ToInt32(data, 0);
                     FStreamIn[0].Read(data, 0, 4); //Height
@@ -401,7 +407,8 @@ namespace VVVV.Nodes
                         break;
                     }
                     //Texture
-                    if (info.Width != textureWidth || ( info.Height != textureHeight ||  i == FBlock[0] % length ) )
+                    // Blocks after the chosen one are skipped, so the texture left is the chosen block's.
+                    if (i <= FBlock[0] % length && (info.Width != textureWidth || ( info.Height != textureHeight ||  i == FBlock[0] % length ) ))
                     {
                         // FBlock modulo length chooses which iteration is copied to the raw
                         // outputs. For example, Block 5 with length 3 selects iteration 2.
@@ -561,12 +568,12 @@ namespace VVVV.Nodes
             FStreamIn[0].Read(fdata, 0, 4);
             float BlueF = (float)BitConverter.ToSingle(fdata, 0) * 255f;
             FStreamIn[0].Read(fdata, 0, 4);
-            float AlphaF = (float)BitConverter.ToSingle(fdata, 0);
+            float AlphaF = (float)BitConverter.ToSingle(fdata, 0) * 255f;
 
             byte r = (byte)RedF;
             byte g = (byte)GreenF;
             byte b = (byte)BlueF;
-            byte a = (byte)BlueF;
+            byte a = (byte)AlphaF;
             uint finalValue = UInt32Utils.fromARGB(a, r, g, b);
             //write data to texture
             TextureUtils.SetPtrVal2D(data, finalValue, row, col, width);

@@ -9,13 +9,16 @@ using Xunit;
 
 namespace RawReaderVwfTests
 {
-    // sample.vwf: vwf1 at 0, vwf2 at 16, then 3 blocks of a 4 x 3 warp map (192 bytes) and a
-    // 90-byte bitmap, the first warp map at 4500.
+    // sample.vwf: vwf1 at 0, a vwf2 header per block at 16, 400 and 784, then 3 blocks of a warp
+    // map and a bitmap from 4500: 4 x 3 (192 + 90 bytes), 2 x 2 (64 + 70) and 4 x 3.
     public class RawReaderVwfNodeTests
     {
         private static readonly byte[] Sample = File.ReadAllBytes("sample.vwf");
-        private static readonly int[] WarpOffsets = { 4500, 4782, 5064 };
-        private static readonly int[] BlendOffsets = { 4692, 4974, 5256 };
+        private static readonly int[] WarpOffsets = { 4500, 4782, 4916 };
+        private static readonly int[] BlendOffsets = { 4692, 4846, 5108 };
+        private static readonly int[] Widths = { 4, 2, 4 };
+        private static readonly int[] Heights = { 3, 2, 3 };
+        private static readonly int[] BlendSizes = { 90, 70, 90 };
 
         private static RawReaderVwfNode Read(byte[] file, int block)
         {
@@ -33,7 +36,9 @@ namespace RawReaderVwfTests
         {
             Assert.Contains("Indice: 0 \nMagicNumber: vwf1 \nNumBlocks: 6 \nOffs: 16 \n", report);
             Assert.Contains("Indice: 16 \nMagicNumber: vwf2 \nSizeHeader: 380 \n", report);
-            Assert.Contains("Width: 4 \nHeight: 3 \n", report);
+            Assert.Contains("Size: 192 \nWidth: 4 \nHeight: 3 \n", report);
+            Assert.Contains("Indice: 400 \nMagicNumber: vwf2 \n", report);
+            Assert.Contains("Size: 64 \nWidth: 2 \nHeight: 2 \n", report);
             Assert.Contains("Name: sample", report);
         }
 
@@ -43,10 +48,11 @@ namespace RawReaderVwfTests
             RawReaderVwfNode node = Read(Sample, 0);
             string report = node.FStringData[0];
             AssertHeaders(report);
-            foreach (int offset in WarpOffsets)
-                Assert.Contains("WARPTEXTURE\nindice:" + offset + "\nwidth: 4\nheight3\nsize: 192\n", report);
-            foreach (int offset in BlendOffsets)
-                Assert.Contains("BLENDTEXTURE(bmp)\nindice:" + offset + "\nsize: 90\n", report);
+            for (int b = 0; b < 3; b++)
+            {
+                Assert.Contains("WARPTEXTURE\nindice:" + WarpOffsets[b] + "\nwidth: " + Widths[b] + "\nheight" + Heights[b] + "\nsize: " + Widths[b] * Heights[b] * 16 + "\n", report);
+                Assert.Contains("BLENDTEXTURE(bmp)\nindice:" + BlendOffsets[b] + "\nsize: " + BlendSizes[b] + "\n", report);
+            }
             Assert.True(node.FSuccess[0]);
         }
 
@@ -61,7 +67,7 @@ namespace RawReaderVwfTests
         public void BlendRawIsTheChosenBlocksWholeBitmap()
         {
             RawReaderVwfNode node = Read(Sample, 1);
-            Assert.Equal(Sample.Skip(BlendOffsets[1]).Take(90), Bytes(node.FDataBlendOut[0]));
+            Assert.Equal(Sample.Skip(BlendOffsets[1]).Take(70), Bytes(node.FDataBlendOut[0]));
         }
 
         [Fact]
@@ -75,15 +81,15 @@ namespace RawReaderVwfTests
             try { texture = node.FWarpTextureOut[0][new Device()]; }
             finally { Console.SetOut(console); }
             Assert.Equal("Debug: Create texture" + Environment.NewLine, log.ToString());
-            Assert.Equal(4, texture.Width);
-            Assert.Equal(3, texture.Height);
-            for (int texel = 0; texel < 12; texel++)
+            Assert.Equal(2, texture.Width);
+            Assert.Equal(2, texture.Height);
+            for (int texel = 0; texel < 4; texel++)
             {
                 int at = WarpOffsets[1] + texel * 16;
-                uint expected = 0;
+                uint expected = (byte)(BitConverter.ToSingle(Sample, at + 12) * 255f);
                 for (int channel = 0; channel < 3; channel++)
                     expected = expected << 8 | (byte)(BitConverter.ToSingle(Sample, at + channel * 4) * 255f);
-                Assert.Equal(expected, texture.Texels[texel] & 0xFFFFFF);
+                Assert.Equal(expected, texture.Texels[texel]);
             }
         }
 
