@@ -199,7 +199,7 @@ namespace VVVV.Nodes
             /// Reads the header fields in file order. Reordering the reads would shift every field
             /// after the change.
             /// </summary>
-            public override void GetData(System.IO.Stream stream)
+            public override void GetData(Stream stream)
             {
                 stream.Position = Indice;
                 byte[] dataInt = new byte[4]; //Int 4bytes
@@ -230,21 +230,21 @@ namespace VVVV.Nodes
                 for (int i = 0; i < White.Length; i++)
                 {
                     stream.Read(dataInt, 0, 4);
-                    White[i] = (float)BitConverter.ToSingle(dataInt, 0);
+                    White[i] = BitConverter.ToSingle(dataInt, 0);
                 }
                 //Black
                 Black = new float[4];
                 for (int i = 0; i < Black.Length; i++)
                 {
                     stream.Read(dataInt, 0, 4);
-                    Black[i] = (float)BitConverter.ToSingle(dataInt, 0);
+                    Black[i] = BitConverter.ToSingle(dataInt, 0);
                 }
                 //Reserved
                 ReservedInfo = new float[16];
                 for (int i = 0; i < ReservedInfo.Length; i++)
                 {
                     stream.Read(dataInt, 0, 4);
-                    ReservedInfo[i] = (float)BitConverter.ToSingle(dataInt, 0);
+                    ReservedInfo[i] = BitConverter.ToSingle(dataInt, 0);
                 }
                 //Name
                 dataName = new byte[256];
@@ -374,14 +374,14 @@ namespace VVVV.Nodes
                 int vwf2Offset = 4500;
                 // Offsets are kept in int, so the usable end is capped at int.MaxValue. This lets
                 // every later bounds check be done against streamEnd.
-                long streamEnd = Math.Min(FStreamIn[0].Length, (long)int.MaxValue);
+                long streamEnd = Math.Min(FStreamIn[0].Length, int.MaxValue);
                 bool complete = true;
 
                 for (int i = 0; i < length; i++)
                 {
                     // The metadata of the texture currently on the output, which is compared below
                     // to decide whether to rebuild it.
-                    Info info = (Info)FWarpTextureOut[0].Metadata;
+                    Info info = FWarpTextureOut[0].Metadata;
 
                     //Get Texture Size from this block's vwf2 header
                     if (i >= vwf2Indices.Count)
@@ -440,7 +440,7 @@ namespace VVVV.Nodes
                         FWarpTextureOut[0].Dispose();
                         FWarpTextureOut[0] = LoadTexture(0, textureWidth, textureHeight, vwf2Offset);
                         // Refreshed so that the next iteration's comparison sees the new size.
-                        info = (Info)FWarpTextureOut[0].Metadata;
+                        info = FWarpTextureOut[0].Metadata;
                         FWarpTextureOut[0] = FWarpTextureOut[0];
                     }
 
@@ -562,13 +562,13 @@ namespace VVVV.Nodes
             FStreamIn[0].Read(fdata, 0, 4);
             // The channels are scaled from 0..1 to 0..255. The byte cast below truncates, so 0.999
             // becomes 254.
-            float RedF = (float)BitConverter.ToSingle(fdata, 0) * 255f;
+            float RedF = BitConverter.ToSingle(fdata, 0) * 255f;
             FStreamIn[0].Read(fdata, 0, 4);
-            float GreenF = (float)BitConverter.ToSingle(fdata, 0) * 255f;
+            float GreenF = BitConverter.ToSingle(fdata, 0) * 255f;
             FStreamIn[0].Read(fdata, 0, 4);
-            float BlueF = (float)BitConverter.ToSingle(fdata, 0) * 255f;
+            float BlueF = BitConverter.ToSingle(fdata, 0) * 255f;
             FStreamIn[0].Read(fdata, 0, 4);
-            float AlphaF = (float)BitConverter.ToSingle(fdata, 0) * 255f;
+            float AlphaF = BitConverter.ToSingle(fdata, 0) * 255f;
 
             byte r = (byte)RedF;
             byte g = (byte)GreenF;
