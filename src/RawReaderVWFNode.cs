@@ -71,7 +71,7 @@ namespace VVVV.Nodes
         #region Fields
 
         /// <summary>
-        /// Metadata carried by a texture resource. It is what CreateTexture and FillTexure receive
+        /// Metadata carried by a texture resource. It is what CreateTexture and FillTexture receive
         /// when the device builds the texture.
         /// </summary>
         public class Info
@@ -247,7 +247,6 @@ namespace VVVV.Nodes
                     ReservedInfo[i] = BitConverter.ToSingle(dataInt, 0);
                 }
                 //Name
-                dataName = new byte[256];
                 stream.Read(dataName, 0, 256);
                 // All 256 bytes are decoded, so any padding bytes after the text stay in the
                 // string.
@@ -364,8 +363,7 @@ namespace VVVV.Nodes
                 // 3 iterations and 0 or a negative value gives none.
                 FStreamIn[0].Position = 4; //start data on 0x04
                 FStreamIn[0].Read(data, 0, 4);
-                int size_data = BitConverter.ToInt32(data, 0);
-                int length = (size_data / 2);
+                int length = BitConverter.ToInt32(data, 0) / 2;
                 //init textures
                 FWarpTextureOut.ResizeAndDispose(1, CreateTextureResource); //1 texture
                 FDataWarpOut.ResizeAndDispose(1, () => new MemoryStream());
@@ -545,7 +543,7 @@ namespace VVVV.Nodes
             FLogger.Log(LogType.Debug, "Create texture");
             // Max with 1 makes sure Direct3D is never asked for a zero-size texture.
             Texture tex = TextureUtils.CreateTexture(device, Math.Max(info.Width, 1), Math.Max(info.Height, 1));
-            TextureUtils.Fill32BitTexInPlace<Info>(tex, info, FillTexure);
+            TextureUtils.Fill32BitTexInPlace<Info>(tex, info, FillTexture);
             return tex;
         }
 
@@ -554,9 +552,9 @@ namespace VVVV.Nodes
         /// pixel, so the stream must still be open and unchanged when the device creates the
         /// texture.
         /// </summary>
-        private unsafe void FillTexure(uint* data, int row, int col, int width, int height, Info info)
+        private unsafe void FillTexture(uint* data, int row, int col, int width, int height, Info info)
         {
-            byte[] fdata = new byte[4]; //Flotting value 4bytes
+            byte[] fdata = new byte[4]; //Floating value 4bytes
             //start on texture position
             FStreamIn[0].Position = info.Indice + (row * width + col) * 16;
             FStreamIn[0].Read(fdata, 0, 4);
